@@ -1,0 +1,14 @@
+using System.Windows;
+using GuitarTrainerGUI;
+using GuitarTrainerCore;
+using GuitarTrainerGUI.ViewModels;
+
+namespace GuitarTrainerGUI
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
