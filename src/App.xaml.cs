@@ -1,6 +1,5 @@
 using System.Windows;
 using GuitarTrainerGUI;
-using GuitarTrainerCore;
 using GuitarTrainerGUI.ViewModels;
 
 namespace GuitarTrainerGUI

@@ -643,7 +643,7 @@ namespace GuitarTrainerGUI
                     }
 
                     var lastEntry = attempt.IncorrectAttempts.LastOrDefault();
-                    if (lastEntry.detName == null || lastEntry.detName != detName || lastEntry.register != register)
+                    if (lastEntry.nameHeard == null || lastEntry.nameHeard != detName || lastEntry.register != register)
                     {
                         attempt.IncorrectAttempts.Add((detName, register, gap));
                     }
