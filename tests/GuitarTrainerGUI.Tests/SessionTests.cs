@@ -93,7 +93,17 @@ namespace GuitarTrainerGUI.Tests
             ViewModel.MaxFret = 3;
             ViewModel.TrialsPerZone = 2;
             Play(ViewModel.Start);
+
+            // Kept apart from the drill, which plays on the same view model
+            Session = Completed;
+            SessionTrials = Trials.ToList();
+            var vm = ViewModel;
+            Shown = (vm.IsRunning, vm.Status, vm.Detected, vm.Matched, vm.Profile);
         }
+
+        public SessionCompletedEventArgs Session { get; }
+        public List<TrialStartedEventArgs> SessionTrials { get; }
+        public (bool isRunning, string status, string detected, string matched, ProfileResult profile) Shown { get; }
     }
 
     public class SessionTests : IClassFixture<SlowSecondTrialSession>
@@ -105,16 +115,16 @@ namespace GuitarTrainerGUI.Tests
         [Fact]
         public void SessionRunsFromStartToCompletionOnFedAudio()
         {
-            var log = session.Completed.SessionLog;
+            var log = session.Session.SessionLog;
             Assert.Equal(new[] { 1, 2 }, log.Select(a => a.TrialNumber));
             Assert.All(log, a => Assert.Equal(0, a.HintLevel));
 
-            var vm = session.ViewModel;
-            Assert.False(vm.IsRunning);
-            Assert.Equal("Session complete", vm.Status);
-            Assert.EndsWith("✓", vm.Detected);
-            Assert.StartsWith(log[1].TargetNote, vm.Matched);
-            Assert.Equal(2, vm.Profile.FluentCount + vm.Profile.IntervallicCount + vm.Profile.DevelopingCount);
+            var shown = session.Shown;
+            Assert.False(shown.isRunning);
+            Assert.Equal("Session complete", shown.status);
+            Assert.EndsWith("✓", shown.detected);
+            Assert.StartsWith(log[1].TargetNote, shown.matched);
+            Assert.Equal(2, shown.profile.FluentCount + shown.profile.IntervallicCount + shown.profile.DevelopingCount);
         }
 
         [Fact]
@@ -133,7 +143,7 @@ namespace GuitarTrainerGUI.Tests
             using var wav = new WaveFileReader(Path.Combine(SlowSecondTrialSession.QaDirectory, slow[^1]));
             Assert.Equal(48000, wav.WaveFormat.SampleRate);
             Assert.Equal(1, wav.WaveFormat.Channels);
-            var attempt = session.Completed.SessionLog[1];
+            var attempt = session.Session.SessionLog[1];
             var audio = new float[attempt.RecordedAudio.Length + 1];
             int length = wav.ToSampleProvider().Read(audio, 0, audio.Length);
             Assert.Equal(attempt.RecordedAudio.Length, length);
@@ -142,19 +152,19 @@ namespace GuitarTrainerGUI.Tests
             Native.DetectPitchYIN(audio, 7200, 48000, out double first, out _);
             Native.DetectPitchYIN(audio[(length - 7200)..length], 7200, 48000, out double last, out _);
             Assert.Equal(session.WrongHz, first, session.WrongHz * 0.01);
-            Assert.Equal(session.Trials[1].Target.TargetHz, last, last * 0.01);
+            Assert.Equal(session.SessionTrials[1].Target.TargetHz, last, last * 0.01);
         }
 
         [Fact]
         public void DrillPlaysEveryPositionOfTheSlowNoteAndNothingElse()
         {
             var vm = session.ViewModel;
-            string slowNote = session.Completed.SessionLog[1].TargetNote;
+            string slowNote = session.Session.SessionLog[1].TargetNote;
             Assert.Equal(new[] { slowNote }, vm.Profile.WeakNotes);
             Assert.True(vm.CanDrill);
 
             var positions = FretboardNavigator.GenerateFretboard(3)
-                .Where(n => ScaleBrain.GetDisplayName(n.Name, session.Completed.Scale) == slowNote)
+                .Where(n => ScaleBrain.GetDisplayName(n.Name, session.Session.Scale) == slowNote)
                 .Select(n => (n.StringNumber, n.FretNumber));
             session.Play(vm.StartDrill);
 
