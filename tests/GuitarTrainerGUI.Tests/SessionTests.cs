@@ -10,29 +10,36 @@ using Xunit;
 
 namespace GuitarTrainerGUI.Tests
 {
-    // Plays the guitar for the engine: a sine at the announced target, fed through FeedAudio
+    // One session in C over frets 0 to 3, two trials, the second slow and first answered wrongly.
+    // It plays the guitar for the engine: a sine at the announced target, fed through FeedAudio
     // in 20 ms chunks at the pace of the clock, as the window feeds the microphone.
     public class FedSession
     {
+        public static readonly string QaDirectory = Path.Combine(AppContext.BaseDirectory, "qa_logs");
+        private const int SlowTrial = 2;
+
         public MainViewModel ViewModel { get; } = new MainViewModel();
         public SessionCompletedEventArgs Completed { get; private set; }
         public List<TrialStartedEventArgs> Trials { get; } = new();
         public double WrongHz { get; private set; }
 
-        private readonly int slowTrial;
+        // The first session's results, kept apart from the drill, which plays on the same view model
+        public SessionCompletedEventArgs Session { get; }
+        public List<TrialStartedEventArgs> SessionTrials { get; }
+        public (bool isRunning, string status, string detected, string matched, ProfileResult profile) Shown { get; }
+
         private volatile float targetHz;
         private DateTime wrongUntil;
         private string previousName = "";
 
-        public FedSession(int slowTrial = 0)
+        public FedSession()
         {
-            this.slowTrial = slowTrial;
             var engine = ViewModel.Engine;
             engine.IntroNotePlayed += (s, e) => Aim(e.Target);
             engine.TrialStarted += (s, e) =>
             {
                 Trials.Add(e);
-                if (e.TrialNumber == slowTrial)
+                if (e.TrialNumber == SlowTrial && Session == null) // not in the drill
                 {
                     // A wrong note for two seconds first; not the previous note, which counts as a reference
                     WrongHz = Enumerable.Range(1, 2).Select(k => e.Target.TargetHz * Math.Pow(2, k / 12.0))
@@ -42,6 +49,18 @@ namespace GuitarTrainerGUI.Tests
                 Aim(e.Target);
             };
             engine.SessionCompleted += (s, e) => Completed = e;
+
+            if (Directory.Exists(QaDirectory)) Directory.Delete(QaDirectory, true);
+            ViewModel.Key = "C";
+            ViewModel.StartFret = 0;
+            ViewModel.MaxFret = 3;
+            ViewModel.TrialsPerZone = 2;
+            Play(ViewModel.Start);
+
+            Session = Completed;
+            SessionTrials = Trials.ToList();
+            var vm = ViewModel;
+            Shown = (vm.IsRunning, vm.Status, vm.Detected, vm.Matched, vm.Profile);
         }
 
         private static string NameOf(double hz) => GuitarSynth.PianoSamplePlayer.FrequencyToNoteName(hz)[..^1];
@@ -80,37 +99,11 @@ namespace GuitarTrainerGUI.Tests
         }
     }
 
-    // One session in C over frets 0 to 3, two trials, the second slow and first answered wrongly
-    public class SlowSecondTrialSession : FedSession
+    public class SessionTests : IClassFixture<FedSession>
     {
-        public static readonly string QaDirectory = Path.Combine(AppContext.BaseDirectory, "qa_logs");
+        private readonly FedSession session;
 
-        public SlowSecondTrialSession() : base(slowTrial: 2)
-        {
-            if (Directory.Exists(QaDirectory)) Directory.Delete(QaDirectory, true);
-            ViewModel.Key = "C";
-            ViewModel.StartFret = 0;
-            ViewModel.MaxFret = 3;
-            ViewModel.TrialsPerZone = 2;
-            Play(ViewModel.Start);
-
-            // Kept apart from the drill, which plays on the same view model
-            Session = Completed;
-            SessionTrials = Trials.ToList();
-            var vm = ViewModel;
-            Shown = (vm.IsRunning, vm.Status, vm.Detected, vm.Matched, vm.Profile);
-        }
-
-        public SessionCompletedEventArgs Session { get; }
-        public List<TrialStartedEventArgs> SessionTrials { get; }
-        public (bool isRunning, string status, string detected, string matched, ProfileResult profile) Shown { get; }
-    }
-
-    public class SessionTests : IClassFixture<SlowSecondTrialSession>
-    {
-        private readonly SlowSecondTrialSession session;
-
-        public SessionTests(SlowSecondTrialSession session) => this.session = session;
+        public SessionTests(FedSession session) => this.session = session;
 
         [Fact]
         public void SessionRunsFromStartToCompletionOnFedAudio()
@@ -130,7 +123,7 @@ namespace GuitarTrainerGUI.Tests
         [Fact]
         public void QaLogHasARowForEachTrialAndTheWrongNoteAndTheTrialAudio()
         {
-            var rows = File.ReadAllLines(Path.Combine(SlowSecondTrialSession.QaDirectory, "qa_log.csv"));
+            var rows = File.ReadAllLines(Path.Combine(FedSession.QaDirectory, "qa_log.csv"));
             Assert.StartsWith("Time,TrialNumber,TargetNote", rows[0]);
             var sessionRows = rows.Skip(1).Take(2).Select(r => r.Split(',')).ToList();
             Assert.Equal(new[] { "1", "2" }, sessionRows.Select(r => r[1]));
@@ -140,7 +133,7 @@ namespace GuitarTrainerGUI.Tests
             Assert.Contains(wrongNote + " @ ", string.Join(",", slow));
 
             // The WAV holds what was fed while listening: the wrong note first, the target last
-            using var wav = new WaveFileReader(Path.Combine(SlowSecondTrialSession.QaDirectory, slow[^1]));
+            using var wav = new WaveFileReader(Path.Combine(FedSession.QaDirectory, slow[^1]));
             Assert.Equal(48000, wav.WaveFormat.SampleRate);
             Assert.Equal(1, wav.WaveFormat.Channels);
             var attempt = session.Session.SessionLog[1];
