@@ -15,7 +15,6 @@ namespace GuitarTrainerGUI
             confidence = 0;
             int window = length / 2;
             int maxLag = Math.Min(window, sampleRate / MinFrequency);
-            if (maxLag < 3) return;
 
             // Difference function, then cumulative-mean-normalised difference
             var diff = new double[maxLag];
