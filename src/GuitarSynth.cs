@@ -371,7 +371,7 @@ namespace GuitarTrainerGUI
             try
             {
                 using var reader = new WaveFileReader(path);
-                var sp = reader.ToSampleProvider();
+                var sp = reader.ToSampleProvider().ToMono(); // stereo samples: one value per frame
                 int maxBytes = (int)(reader.Length / (reader.WaveFormat.BitsPerSample / 8 * reader.WaveFormat.Channels));
                 float[] samples = new float[maxBytes];
                 int read = sp.Read(samples, 0, maxBytes);

@@ -77,6 +77,7 @@ namespace GuitarTrainerGUI
         public void Start()
         {
             if (isRunning) return;
+            sessionThread?.Join(); // a stopped session still in a wait must end before the next one
             currentScale = ScaleBrain.GetMajorScale(Key);
             sessionLog.Clear();
             previousTarget = null;

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using Xunit;
 
 namespace GuitarTrainerGUI.Tests
@@ -41,6 +44,22 @@ namespace GuitarTrainerGUI.Tests
                 Assert.True(triad != null, GuitarSynth.PreloadTriadLastError);
                 Assert.Equal("Em", triad.ChordLabel);
                 Assert.Equal(triad.TotalSamples, triad.AudioBuffer.Length);
+            }
+
+            // A stereo sample gives the same chord as the mono one: E6 is this chord's root
+            string e6 = Path.Combine(AppContext.BaseDirectory, "piano_samples_48k", "E6.wav");
+            var mono = GuitarSynth.PreloadTriad("E", c, 1318.51).AudioBuffer;
+            string monoCopy = e6 + ".mono";
+            File.Copy(e6, monoCopy, true);
+            try
+            {
+                using (var reader = new WaveFileReader(monoCopy))
+                    WaveFileWriter.CreateWaveFile(e6, new MonoToStereoSampleProvider(reader.ToSampleProvider()).ToWaveProvider());
+                Assert.Equal(mono, GuitarSynth.PreloadTriad("E", c, 1318.51).AudioBuffer);
+            }
+            finally
+            {
+                File.Move(monoCopy, e6, true);
             }
         }
     }

@@ -182,6 +182,16 @@ namespace GuitarTrainerGUI.Tests
             Assert.True(completed.Wait(TimeSpan.FromSeconds(5)));
             Assert.False(vm.IsRunning);
             Assert.Empty(vm.Profile.WeakNotes);
+
+            // A Start straight after a Stop runs one session, not the stopped one beside it
+            int intros = 0;
+            vm.Engine.IntroNotePlayed += (s, e) => Interlocked.Increment(ref intros);
+            vm.Start();
+            vm.Stop();
+            vm.Start();
+            Thread.Sleep(2000);
+            vm.Stop();
+            Assert.Equal(1, intros);
         }
     }
 }
