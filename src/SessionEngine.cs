@@ -781,15 +781,15 @@ namespace GuitarTrainerGUI
             if (semitones == 0) return "Unison";
             string direction = semitones > 0 ? "up" : "dn";
             int absSemi = Math.Abs(semitones);
-            string[] dierenIntervals = { "Unison","m2","M2","m3","M3","P4","TT","P5","m6","M6","m7","M7" };
-            string[] dierenBeyond = { "Octave","m9","M9","m10","M10","P11","TT+Oct","P12","m13","M13","m14","M14" };
-            if (absSemi <= 11) return direction + dierenIntervals[absSemi];
+            string[] simpleIntervals = { "Unison","m2","M2","m3","M3","P4","TT","P5","m6","M6","m7","M7" };
+            string[] compoundIntervals = { "Octave","m9","M9","m10","M10","P11","TT+Oct","P12","m13","M13","m14","M14" };
+            if (absSemi <= 11) return direction + simpleIntervals[absSemi];
             if (absSemi == 12) return direction + "Octave";
-            if (absSemi <= 23) return direction + dierenBeyond[absSemi - 12];
+            if (absSemi <= 23) return direction + compoundIntervals[absSemi - 12];
             if (absSemi % 12 == 0) return $"{direction}{absSemi / 12} Octaves";
             int octaves = absSemi / 12;
             int remainder = absSemi % 12;
-            return $"{direction}{dierenIntervals[remainder]}+{octaves}Oct";
+            return $"{direction}{simpleIntervals[remainder]}+{octaves}Oct";
         }
 
         internal static int GetMidiNoteNumber(GuitarNote n)
