@@ -183,7 +183,7 @@ namespace GuitarTrainerGUI
         private static WaveOutEvent triadWaveOut = null;
         private static readonly object triadLock = new object();
 
-        public static void ReleaseTryadWaveOut()
+        public static void ReleaseTriadWaveOut()
         {
             lock (triadLock)
             {

@@ -312,7 +312,7 @@ namespace GuitarTrainerGUI
                 // Zone fanfare: note-by-note run up/down the current scale
                 if (playFanfare && firstNoteOfZone && isRunning)
                 {
-                    GuitarSynth.ReleaseTryadWaveOut();
+                    GuitarSynth.ReleaseTriadWaveOut();
                     GuitarSynth.PlayZoneFanfare(currentScale, ascending: !descending, 48000, () => isRunning);
                     ClearRingBuffer();
                     GuitarSynth.InterruptibleWait(100, () => isRunning);
