@@ -312,7 +312,7 @@ namespace GuitarTrainerGUI
         {
             if (triad == null || triad.AudioBuffer == null) return;
 
-            int totalMs = (int)(triad.TotalSamples * 1000 / sampleRate);
+            int totalMs = triad.TotalSamples * 1000 / sampleRate;
             int thirdDurMs = Math.Min(600, totalMs / 2);
 
             // UI event BEFORE audio — Root is highlighted at T=0.
@@ -372,10 +372,10 @@ namespace GuitarTrainerGUI
             {
                 using var reader = new WaveFileReader(path);
                 var sp = reader.ToSampleProvider().ToMono(); // stereo samples: one value per frame
-                int maxBytes = (int)(reader.Length / (reader.WaveFormat.BitsPerSample / 8 * reader.WaveFormat.Channels));
-                float[] samples = new float[maxBytes];
-                int read = sp.Read(samples, 0, maxBytes);
-                if (read < maxBytes) Array.Resize(ref samples, read);
+                int frameCount = (int)(reader.Length / (reader.WaveFormat.BitsPerSample / 8 * reader.WaveFormat.Channels));
+                float[] samples = new float[frameCount];
+                int read = sp.Read(samples, 0, frameCount);
+                if (read < frameCount) Array.Resize(ref samples, read);
                 return samples;
             }
             catch (Exception ex)
